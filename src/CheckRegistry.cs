@@ -1192,16 +1192,16 @@ namespace IxteTix
         /// Builds a POSIX-style zone string: the first letter of each word of the standard name,
         /// then the negated whole-hour UTC offset, then the first letter of each word of the
         /// daylight name. For example, "Eastern Standard Time" at UTC-5 with daylight name "Eastern
-        /// Daylight Time" gives "EST" + "5" + "EDT" = "EST5EDT". A name that has an empty word,
-        /// such as one with two spaces in a row, makes Substring(0, 1) throw.
+        /// Daylight Time" gives "EST" + "5" + "EDT" = "EST5EDT". Empty words, such as those of an
+        /// empty name or of two spaces in a row, are skipped.
         /// </summary>
         private static string GetUnixTimeZone()
         {
             StringBuilder builder = new StringBuilder();
             TimeZone str = System.TimeZone.CurrentTimeZone;
-            string[] dummies = str.StandardName.Split(' ');
+            string[] dummies = str.StandardName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
             string daylightName = str.DaylightName;
-            string[] usings = daylightName.Split(' ');
+            string[] usings = daylightName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < dummies.Length; i++)
             {
                 builder.Append(dummies[i].Substring(0, 1));

@@ -564,9 +564,9 @@ namespace  IxteTix
 					{
 						for (int i = 0; ! mobServiceController.CanStop & i <25; i++)
 						{
-							mobNotifyIcon.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Running.ico"));
+							mobNotifyIcon.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("IxteTixController.Running.ico"));
 							Thread.Sleep(100);
-							mobNotifyIcon.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Starting.ico"));
+							mobNotifyIcon.Icon = new System.Drawing.Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("IxteTixController.Starting.ico"));
 							Thread.Sleep(100);
 						}
 
@@ -1257,8 +1257,8 @@ namespace  IxteTix
 					mobServiceController.Refresh();
 					mobServiceController.Close();
 					mobServiceController = new ServiceController("IxteTix"); 
-					mobTimer.Interval = 1000;
 				}
+				mobTimer.Interval = 1000;
 			}
 			catch (Exception ex)
 			{
@@ -1477,7 +1477,7 @@ namespace  IxteTix
 		{
 			try
 			{
-				string root = Path.GetFullPath(baseFolder).TrimEnd('\\') + "\\";
+				string root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 			}
 			catch

@@ -1,0 +1,150 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using IxteTix;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvdeTra.Tests
+{
+	/// <summary>
+	/// What the tests share: a temporary registry and folder, stubs/ first on PATH, and the
+	/// monitor's statics set up as its Main sets them.
+	/// </summary>
+	public static class Host
+	{
+		public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
+		public static readonly string Stubs = Path.GetFullPath(Path.Combine(Output, "../../../../stubs"));
+		public static readonly string Folder = NewFolder();
+
+		static Host()
+		{
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", NewFolder());
+			Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+			Environment.CurrentDirectory = Folder;
+			typeof(CheckRegistry).GetField("aPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Folder);
+			modMain.aPath = Folder;
+		}
+
+		/// <summary>Called first by every test class, so that no registry is read before the temporary one is set.</summary>
+		public static void Init()
+		{
+		}
+
+		public static string NewFolder()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "evdetra-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		public static RegistryKey Config(bool writable = false)
+		{
+			return Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", writable);
+		}
+
+		public static void SetConfig(string name, string value)
+		{
+			using (RegistryKey key = Config(true)) key.SetValue(name, value);
+		}
+
+		public static object Field(string name)
+		{
+			return typeof(modMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		}
+
+		static void SetField(string name, object value)
+		{
+			typeof(modMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+		}
+
+		public static void Call(string method)
+		{
+			typeof(modMain).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null).Invoke(null, null);
+		}
+
+		/// <summary>The part of modMain.Main that the menu needs, on the process path.</summary>
+		public static ContextMenu Monitor()
+		{
+			CheckRegistry.CheckReg(false);
+			RegistryKey regKey = Config(true);
+			SetField("regKey", regKey);
+			SetField("regKeyUpdates", Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\updates", true));
+			SetField("fileViewer", Convert.ToString(regKey.GetValue("fileViewer", "notepad.exe")));
+			SetField("httpGet", Convert.ToString(regKey.GetValue("httpGet", "")));
+			Process server = new Process();
+			server.StartInfo.FileName = Output + "\\StartIxtetixMinimized.bat";
+			server.StartInfo.UseShellExecute = true;
+			server.StartInfo.WorkingDirectory = Output;
+			SetField("IxteTixProcess", server);
+			SetField("LastisRunning", 9);
+			ContextMenu menu = new ContextMenu();
+			SetField("mobContextMenu", menu);
+			SetField("mobNotifyIcon", new NotifyIcon { ContextMenu = menu });
+			Call("CreateMenu");
+			return menu;
+		}
+
+		public static MenuItem Item(this ContextMenu menu, params string[] path)
+		{
+			Menu parent = menu;
+			foreach (string text in path)
+			{
+				parent = parent.MenuItems.Cast<MenuItem>().Single(item => item.Text == text);
+			}
+			return (MenuItem)parent;
+		}
+
+		/// <summary>The lines that the rundll32.exe and notepad.exe stand-ins wrote, once count are there.</summary>
+		public static string[] StandIns(int count)
+		{
+			string log = Path.Combine(Folder, "stand-ins.log");
+			WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Length >= count);
+			string[] lines = File.ReadAllLines(log);
+			File.Delete(log);
+			return lines;
+		}
+
+		public static bool WaitFor(Func<bool> condition, int seconds = 15)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!condition())
+			{
+				if (DateTime.Now > end) return false;
+				Application.DoEvents();
+				Thread.Sleep(100);
+			}
+			return true;
+		}
+
+		public static Process[] Servers()
+		{
+			return Process.GetProcessesByName("IxteTix");
+		}
+
+		/// <summary>Starts the server stand-in from the test output and waits until it runs.</summary>
+		public static Process StartServer(string folder, string registry)
+		{
+			ProcessStartInfo info = new ProcessStartInfo(folder + "/StartIxtetixMinimized.bat") { UseShellExecute = false };
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+			Process script = Process.Start(info);
+			Assert.True(WaitFor(() => Servers().Length > 0));
+			return script;
+		}
+
+		public static void KillServers()
+		{
+			foreach (Process server in Servers())
+			{
+				server.Kill();
+				server.WaitForExit();
+			}
+		}
+	}
+}
