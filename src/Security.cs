@@ -2,13 +2,14 @@ using System;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace IxteTix
 {
 	/// <summary>
 	/// Edits the security settings under Software\IxteTix\configuration: DoLogin,
 	/// allowRemoteSecurity and SkipLogon. OK writes them back, Cancel leaves them as they are.
+	/// It goes through the monitor's own open key: under Mono, closing another writable handle
+	/// to that key would cut the monitor's handle off.
 	/// </summary>
 	public class Security : Form
 	{
@@ -24,11 +25,9 @@ namespace IxteTix
 			InitializeComponent();
 			Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("IxteTixController.Running.ico"));
 
-			RegistryKey TheKey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", false);
-			doLogin.Checked = Convert.ToBoolean(TheKey.GetValue("DoLogin", "false"));
-			allowRemoteSecurity.Checked = Convert.ToBoolean(TheKey.GetValue("allowRemoteSecurity", "true"));
-			skipLogon.Text = Convert.ToString(TheKey.GetValue("SkipLogon", ""));
-			TheKey.Close();
+			doLogin.Checked = Convert.ToBoolean(modMain.regKey.GetValue("DoLogin", "false"));
+			allowRemoteSecurity.Checked = Convert.ToBoolean(modMain.regKey.GetValue("allowRemoteSecurity", "true"));
+			skipLogon.Text = Convert.ToString(modMain.regKey.GetValue("SkipLogon", ""));
 		}
 
 		#region Windows Form Designer generated code
@@ -119,11 +118,9 @@ namespace IxteTix
 
 		void OkClick(object sender, EventArgs e)
 		{
-			RegistryKey TheKey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
-			TheKey.SetValue("DoLogin", doLogin.Checked ? "true" : "false");
-			TheKey.SetValue("allowRemoteSecurity", allowRemoteSecurity.Checked ? "true" : "false");
-			TheKey.SetValue("SkipLogon", skipLogon.Text);
-			TheKey.Close();
+			modMain.regKey.SetValue("DoLogin", doLogin.Checked ? "true" : "false");
+			modMain.regKey.SetValue("allowRemoteSecurity", allowRemoteSecurity.Checked ? "true" : "false");
+			modMain.regKey.SetValue("SkipLogon", skipLogon.Text);
 			Close();
 		}
 

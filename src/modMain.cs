@@ -36,7 +36,7 @@ namespace  IxteTix
 
 		static Process IxteTixProcess = new Process();
 
-		static RegistryKey regKey;
+		internal static RegistryKey regKey;
 		static RegistryKey regKeyUpdates;
 
 		public static string aPath = Application.StartupPath;

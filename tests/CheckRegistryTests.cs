@@ -15,6 +15,11 @@ namespace EvdeTra.Tests
 			Host.Init();
 		}
 
+		static void Set(string name, string value)
+		{
+			using (RegistryKey config = Host.Config(true)) config.SetValue(name, value);
+		}
+
 		static RegistryKey Empty()
 		{
 			Registry.LocalMachine.DeleteSubKeyTree("Software\\IxteTix", false);
@@ -83,10 +88,10 @@ namespace EvdeTra.Tests
 			Empty().Close();
 			Assert.False(CheckRegistry.CheckReg(true));
 
-			Host.SetConfig("wirnsip", own);
+			Set("wirnsip", own);
 			Assert.True(CheckRegistry.CheckReg(true));
 
-			Host.SetConfig("wirnsip", "192.0.2.7");
+			Set("wirnsip", "192.0.2.7");
 			Assert.False(CheckRegistry.CheckReg(true));
 		}
 	}

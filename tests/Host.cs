@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using IxteTix;
 using Microsoft.Win32;
 using Xunit;
@@ -49,9 +50,11 @@ namespace EvdeTra.Tests
 			return Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", writable);
 		}
 
+		/// <summary>Sets a value through the monitor's own open key: under Mono, closing another writable
+		/// handle to the key would cut the monitor's handle off.</summary>
 		public static void SetConfig(string name, string value)
 		{
-			using (RegistryKey key = Config(true)) key.SetValue(name, value);
+			((RegistryKey)Field("regKey")).SetValue(name, value);
 		}
 
 		public static object Field(string name)
@@ -136,6 +139,59 @@ namespace EvdeTra.Tests
 			Process script = Process.Start(info);
 			Assert.True(WaitFor(() => Servers().Length > 0));
 			return script;
+		}
+
+		/// <summary>A copy of the built monitor with the server stand-in beside it, as the start command lays it out.</summary>
+		public static string Install()
+		{
+			string folder = NewFolder();
+			foreach (string file in new[] { "EvdeTra.exe", "Ixtetix_Main.dll", "StartIxtetixMinimized.bat" })
+			{
+				File.Copy(Path.Combine(Output, file), Path.Combine(folder, file));
+			}
+			return folder;
+		}
+
+		/// <summary>Runs the monitor in folder as its own process, on the registry in the folder registry.</summary>
+		public static void Run(string folder, string registry, string proxy, params string[] args)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("mono", "EvdeTra.exe \"" + string.Join("\" \"", args) + "\"");
+			info.UseShellExecute = false;
+			info.WorkingDirectory = folder;
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+			info.EnvironmentVariables["http_proxy"] = proxy;
+			using (Process monitor = Process.Start(info))
+			{
+				Assert.True(monitor.WaitForExit(120000));
+			}
+		}
+
+		static string ValuesFile(string registry, string key)
+		{
+			return Path.Combine(registry, "LocalMachine/software/ixtetix", key, "values.xml");
+		}
+
+		/// <summary>A value that another process wrote to Mono's registry files, or null.</summary>
+		public static string Read(string registry, string key, string name)
+		{
+			string file = ValuesFile(registry, key);
+			if (!File.Exists(file)) return null;
+			try
+			{
+				return XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault();
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>Writes one string value into Mono's registry files before a process of the monitor reads them.</summary>
+		public static void Write(string registry, string key, string name, string value)
+		{
+			string file = ValuesFile(registry, key);
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			new XDocument(new XElement("values", new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value))).Save(file);
 		}
 
 		public static void KillServers()

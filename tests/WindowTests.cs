@@ -50,7 +50,7 @@ namespace EvdeTra.Tests
 		[Fact]
 		public void SecurityOkWritesTheThreeSettingsAndCancelWritesNone()
 		{
-			CheckRegistry.CheckReg(false);
+			Host.Monitor();
 			Host.SetConfig("DoLogin", "false");
 			Host.SetConfig("allowRemoteSecurity", "true");
 			Host.SetConfig("SkipLogon", "");
