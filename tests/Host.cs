@@ -186,12 +186,17 @@ namespace EvdeTra.Tests
 			}
 		}
 
-		/// <summary>Writes one string value into Mono's registry files before a process of the monitor reads them.</summary>
-		public static void Write(string registry, string key, string name, string value)
+		/// <summary>Writes a key's string values, name then value, into Mono's registry files before a process of the monitor reads them.</summary>
+		public static void Write(string registry, string key, params string[] namesAndValues)
 		{
 			string file = ValuesFile(registry, key);
 			Directory.CreateDirectory(Path.GetDirectoryName(file));
-			new XDocument(new XElement("values", new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value))).Save(file);
+			XElement values = new XElement("values");
+			for (int i = 0; i < namesAndValues.Length; i += 2)
+			{
+				values.Add(new XElement("value", new XAttribute("name", namesAndValues[i]), new XAttribute("type", "string"), namesAndValues[i + 1]));
+			}
+			new XDocument(values).Save(file);
 		}
 
 		public static void KillServers()
