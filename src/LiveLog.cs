@@ -34,7 +34,7 @@ namespace IxteTix
 			{
 				// If the watcher cannot be created, the error is swallowed and only the Refresh
 				// button reloads the logs.
-				watcher = new FileSystemWatcher(modMain.aPath + @"\", "*.log");
+				watcher = new FileSystemWatcher(modMain.aPath, "*.log");
 				watcher.NotifyFilter = NotifyFilters.Size;
 				watcher.Changed += OnChanged;
 				watcher.EnableRaisingEvents = true;

@@ -104,14 +104,15 @@ namespace EvdeTra.Tests
 			return (MenuItem)parent;
 		}
 
-		/// <summary>The lines that the rundll32.exe and notepad.exe stand-ins wrote, once count are there.</summary>
+		/// <summary>The lines that the rundll32.exe and notepad.exe stand-ins wrote, once count are there, sorted:
+		/// the stand-ins run side by side.</summary>
 		public static string[] StandIns(int count)
 		{
 			string log = Path.Combine(Folder, "stand-ins.log");
 			WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Length >= count);
 			string[] lines = File.ReadAllLines(log);
 			File.Delete(log);
-			return lines;
+			return lines.OrderBy(line => line, StringComparer.Ordinal).ToArray();
 		}
 
 		public static bool WaitFor(Func<bool> condition, int seconds = 15)
