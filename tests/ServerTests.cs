@@ -64,26 +64,19 @@ namespace EvdeTra.Tests
 		}
 
 		[Fact]
-		public void CheckIsRunningSetsTheMenuFromProcessAndSetting()
+		public void TheTimerKeepsTheMenuInStepWithProcessAndSetting()
 		{
+			Host.Call("SetUpTimer");
+			Assert.True(Host.WaitFor(() => menu.Item("Start").Enabled && !menu.Item("Stop").Enabled && !menu.Item("Configuration").Enabled));
+
 			Host.StartServer(Host.Output, registry);
 			Host.SetConfig("running", "1");
-			Host.Call("CheckIsRunning");
-			Assert.True(menu.Item("Stop").Enabled);
-			Assert.False(menu.Item("Start").Enabled);
-			Assert.True(menu.Item("Channel Guide").Enabled);
+			Assert.True(Host.WaitFor(() => menu.Item("Stop").Enabled && !menu.Item("Start").Enabled && menu.Item("Channel Guide").Enabled));
 
 			Host.SetConfig("running", "-1");
-			Host.Call("CheckIsRunning");
-			Assert.False(menu.Item("Stop").Enabled);
-			Assert.False(menu.Item("Start").Enabled);
-			Assert.True(menu.Item("Restart").Enabled);
+			Assert.True(Host.WaitFor(() => menu.Item("Restart").Enabled && !menu.Item("Start").Enabled && !menu.Item("Stop").Enabled));
 
-			Host.KillServers();
-			Host.Call("CheckIsRunning");
-			Assert.False(menu.Item("Stop").Enabled);
-			Assert.True(menu.Item("Start").Enabled);
-			Assert.False(menu.Item("Configuration").Enabled);
+			((System.Timers.Timer)Host.Field("mobTimer")).Stop();
 		}
 
 		[Fact]

@@ -62,12 +62,11 @@ namespace EvdeTra.Tests
 			Find<Button>(security, "ok").PerformClick();
 			Assert.True(security.IsDisposed);
 
-			using (RegistryKey config = Host.Config())
-			{
-				Assert.Equal("true", config.GetValue("DoLogin"));
-				Assert.Equal("false", config.GetValue("allowRemoteSecurity"));
-				Assert.Equal("192.168.", config.GetValue("SkipLogon"));
-			}
+			// Read through the monitor's own key, which its Stop and Start go on using.
+			RegistryKey config = (RegistryKey)Host.Field("regKey");
+			Assert.Equal("true", config.GetValue("DoLogin"));
+			Assert.Equal("false", config.GetValue("allowRemoteSecurity"));
+			Assert.Equal("192.168.", config.GetValue("SkipLogon"));
 
 			security = OpenSecurity();
 			Assert.True(Find<CheckBox>(security, "doLogin").Checked);
@@ -78,11 +77,8 @@ namespace EvdeTra.Tests
 			Find<Button>(security, "cancel").PerformClick();
 			Assert.True(security.IsDisposed);
 
-			using (RegistryKey config = Host.Config())
-			{
-				Assert.Equal("true", config.GetValue("DoLogin"));
-				Assert.Equal("192.168.", config.GetValue("SkipLogon"));
-			}
+			Assert.Equal("true", config.GetValue("DoLogin"));
+			Assert.Equal("192.168.", config.GetValue("SkipLogon"));
 		}
 	}
 }
