@@ -133,13 +133,12 @@ namespace EvdeTra.Tests
 		}
 
 		/// <summary>Starts the server stand-in from the test output and waits until it runs.</summary>
-		public static Process StartServer(string folder, string registry)
+		public static void StartServer(string folder, string registry)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(folder + "/StartIxtetixMinimized.bat") { UseShellExecute = false };
 			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-			Process script = Process.Start(info);
+			Process.Start(info);
 			Assert.True(WaitFor(() => Servers().Length > 0));
-			return script;
 		}
 
 		/// <summary>A copy of the built monitor with the server stand-in beside it, as the start command lays it out.</summary>

@@ -7,12 +7,13 @@ namespace EvdeTra.Tests
 {
 	public class ServerTests : IDisposable
 	{
-		readonly string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+		readonly string registry;
 		readonly ContextMenu menu;
 
 		public ServerTests()
 		{
 			Host.Init();
+			registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
 			Host.KillServers();
 			menu = Host.Monitor();
 		}
