@@ -1053,8 +1053,8 @@ namespace IxteTix
         /// <summary>
         /// Queries WMI for each network adapter's configuration and stops at the first adapter
         /// whose first IP address equals hostIP and that has a non-empty DNS search order. Only
-        /// element 0 of each adapter's address list is compared. The out arrays hold the values of
-        /// the adapter where the loop ended, and either may be null.
+        /// element 0 of each adapter's address list is compared. The out arrays hold that adapter's
+        /// values, and both are null when no adapter matches.
         /// </summary>
         private static void GetDNS(string hostIP, out string[] ipAdresses, out string[] dnses)
         {
@@ -1077,10 +1077,12 @@ namespace IxteTix
                 {           
                     if ((dnses != null) && (dnses.Length > 0))
                     {
-                        break;
+                        return;
                     }
                 }
             }       
+            ipAdresses = null;
+            dnses = null;
         }
 
         /// <summary>
@@ -1170,9 +1172,10 @@ namespace IxteTix
         /// </summary>
         private static bool PortAvailable(string IP, int port)
         {
+            Socket m_socket = null;
             try
             {
-                Socket m_socket =
+                m_socket =
                     new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 
                 IPEndPoint hostEntry = new IPEndPoint(IPAddress.Parse(IP), port);
@@ -1183,6 +1186,10 @@ namespace IxteTix
             }
             catch 
             {
+                if (m_socket != null)
+                {
+                    m_socket.Close();
+                }
                 return false;
             }
         }
@@ -1217,16 +1224,14 @@ namespace IxteTix
         }
 
         /// <summary>
-        /// The offset is taken at the current moment, so it includes daylight saving when that is
-        /// in effect. At UTC-4 in summer the string above becomes "EST4EDT" instead of "EST5EDT".
-        /// TimeSpan.Hours drops the minutes, so an offset of +5:30 gives 5, and the string carries
-        /// -5.
+        /// The zone's standard offset, whether or not daylight saving is in effect, so UTC-5 in
+        /// winter and UTC-4 in summer both give "EST5EDT". TimeSpan.Hours drops the minutes, so an
+        /// offset of +5:30 gives 5, and the string carries -5.
         /// </summary>
         private static int getMyTimeZoneOffset()
         {
-            TimeZone defaultZone = TimeZone.CurrentTimeZone;
-            DateTime thisTime = DateTime.Now;
-            return defaultZone.GetUtcOffset(thisTime).Hours;
+            TimeZoneInfo defaultZone = TimeZoneInfo.Local;
+            return defaultZone.BaseUtcOffset.Hours;
         }
 
         /// <summary>

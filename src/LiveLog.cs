@@ -47,6 +47,10 @@ namespace IxteTix
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing && watcher != null)
+			{
+				watcher.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -271,23 +275,29 @@ namespace IxteTix
 			// The last four characters are the ".log" extension, so "ixtetix.debug.log" becomes
 			// "ixtetix.debug" to match the name built from each box.
 			string file = e.Name.Substring(0, e.Name.Length - 4);
-			foreach (Control control in tabControl1.Controls)
+			// A viewer closed during the wait has disposed its boxes and this watcher.
+			if (IsDisposed) return;
+			// The boxes are reloaded on the viewer's own thread, as the Refresh button does.
+			Invoke((MethodInvoker) delegate
 			{
-				foreach (Control item in control.Controls)
+				foreach (Control control in tabControl1.Controls)
 				{
-					if (item is RichTextBox)
+					foreach (Control item in control.Controls)
 					{
-						// This must follow the same naming rule as ProcessLogFile, or a changed
-						// file will never match its tab.
-						string logName = item.Name == "ixtetix" ? item.Name : "ixtetix." + item.Name;
-						if (string.Equals(logName, file, StringComparison.OrdinalIgnoreCase))
+						if (item is RichTextBox)
 						{
-							ProcessLogFile((RichTextBox) item);
+							// This must follow the same naming rule as ProcessLogFile, or a changed
+							// file will never match its tab.
+							string logName = item.Name == "ixtetix" ? item.Name : "ixtetix." + item.Name;
+							if (string.Equals(logName, file, StringComparison.OrdinalIgnoreCase))
+							{
+								ProcessLogFile((RichTextBox) item);
+							}
+							ScrollReset(item);
 						}
-						ScrollReset(item);
 					}
 				}
-			}
+			});
 			watcher.EnableRaisingEvents = true;
 		}
 

@@ -54,7 +54,7 @@ namespace  IxteTix
 		private static string httpGet;
 		private static Process process = new Process();
 
-		static int[] MenuList = new int[] {0, 1, 2, 4, 6, 15, 16, 17, 18, 19, 20, 21, 22, 23};
+		static int[] MenuList = new int[] {0, 1, 2, 4, 6, 16, 17, 18, 19, 20, 21, 22, 23, 24};
 		private static Mutex objMutex;
 
 		static Updates frm1;
@@ -459,7 +459,7 @@ namespace  IxteTix
 					OpenIxteTix = "http://127.0.0.1:8923" + openThis;
 				}
 
-				if (httpGet != "")
+				if (process.StartInfo.FileName == httpGet)
 				{
 					process.StartInfo.Arguments = OpenIxteTix;
 				}
@@ -959,7 +959,8 @@ namespace  IxteTix
 									if (File.Exists(destPath))
 									{
 										bool fileAvailable = false;
-										while (! fileAvailable)
+										int tries = 0;
+										while (! fileAvailable && tries++ < 120)
 										{
 											try
 											{
@@ -1097,7 +1098,8 @@ namespace  IxteTix
 					if (File.Exists(destPath))
 					{
 						bool fileAvailable = false;
-						while (! fileAvailable)
+						int tries = 0;
+						while (! fileAvailable && tries++ < 120)
 						{
 							try
 							{
@@ -1291,6 +1293,7 @@ namespace  IxteTix
 			{
 				Directory.CreateDirectory(tempPath);
 			}
+			DeleteList.Clear();
 
 			DoBackup = Convert.ToBoolean(regKeyUpdates.GetValue("DoBackup", "true"));
 			MaxBackup = Convert.ToInt32(regKeyUpdates.GetValue("MaxBackup", "0"));
@@ -1374,9 +1377,10 @@ namespace  IxteTix
 
 			if (File.Exists(aFileName))
 			{
+                StreamReader objReader = null;
                 try
                 {
-                    StreamReader objReader = new StreamReader(aFileName);
+                    objReader = new StreamReader(aFileName);
 
                     Int32 NCount = 0;
                     string sLine = objReader.ReadLine();
@@ -1465,6 +1469,10 @@ namespace  IxteTix
                 }
                 catch (Exception ex)
                 {
+                    if (objReader != null)
+                    {
+                        objReader.Close();
+                    }
                     frm1.UpdateStatus("ERROR during Update.  ABORTING : " + vbCrLf + ex.Message.ToString());
                     frm1.Refresh();
                     updatesFound = false;
@@ -1544,6 +1552,7 @@ namespace  IxteTix
 				if (((ex is WebException) && (((WebException)ex).Response != null)) 
 					&& ((HttpWebResponse)((WebException)ex).Response).StatusCode == HttpStatusCode.NotModified)
 				{
+					((WebException)ex).Response.Close();
 					return false;
 				}
 				else

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -78,6 +79,22 @@ namespace EvdeTra.Tests
 				Assert.Null(email.GetValue("CheckMail"));
 				Assert.Equal("", email.GetValue("EPassword"));
 			}
+		}
+
+		/// <summary>Whatever the date, one of the two zones is on daylight saving time.</summary>
+		[Theory]
+		[InlineData("Australia/Sydney", "A-10A")]
+		[InlineData("America/New_York", "E5E")]
+		public void UserTimeZoneCarriesTheStandardOffset(string zone, string expected)
+		{
+			string folder = Host.Install();
+			string registry = Host.NewFolder();
+			string before = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", zone);
+			Host.Run(folder, registry, "", "updatequiet");
+			Environment.SetEnvironmentVariable("TZ", before);
+
+			Assert.Equal(expected, Host.Read(registry, "configuration", "UserTimeZone"));
 		}
 
 		[Fact]

@@ -56,16 +56,18 @@ namespace EvdeTra.Tests
 		}
 
 		[Fact]
-		public void HttpGetRunsTheActionsAndTheOtherPagesGetTheBareUrl()
+		public void HttpGetRunsTheActionsAndTheOtherPagesStillOpenInTheBrowser()
 		{
 			Host.SetConfig("httpGet", "notepad.exe");
 			menu = Host.Monitor();
 
 			foreach (MenuItem item in menu.Item("Administration").MenuItems) item.PerformClick();
+			menu.Item("Channel Guide").PerformClick();
 
-			Assert.Equal(new[] { "rundll32.exe", "rundll32.exe", "notepad.exe", "rundll32.exe", "notepad.exe", "notepad.exe", "notepad.exe", "notepad.exe" }
-				.Zip(new[] { "RestartIxtetixServer", "RestartConfigServer", "RotateLogs", "ViewLogFile", "GuideUpdate", "ForceNetConnects", "RebuildToDo", "ReplayGuideUpdate" },
-					(program, page) => program + " http://localhost:8080/manage/" + page).OrderBy(line => line, StringComparer.Ordinal), Host.StandIns(8));
+			Assert.Equal(new[] { "rundll32.exe url.dll,FileProtocolHandler", "rundll32.exe url.dll,FileProtocolHandler", "notepad.exe", "rundll32.exe url.dll,FileProtocolHandler",
+					"notepad.exe", "notepad.exe", "notepad.exe", "notepad.exe", "rundll32.exe url.dll,FileProtocolHandler" }
+				.Zip(new[] { "RestartIxtetixServer", "RestartConfigServer", "RotateLogs", "ViewLogFile", "GuideUpdate", "ForceNetConnects", "RebuildToDo", "ReplayGuideUpdate", "GuideServer" },
+					(program, page) => program + " http://localhost:8080/manage/" + page).OrderBy(line => line, StringComparer.Ordinal), Host.StandIns(9));
 		}
 
 		[Fact]
@@ -113,8 +115,12 @@ namespace EvdeTra.Tests
 			Assert.Equal("debug 1", logs[1].Text);
 			Assert.Contains("Unable to view ixtetix.jit", logs[2].Text);
 
+			// Controls touched from the watcher's thread throw while this is set, as they do on Windows.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			File.AppendAllText(Path.Combine(Host.Folder, "ixtetix.debug.log"), "\ndebug 2");
-			Assert.True(Host.WaitFor(() => logs[1].Text.EndsWith("debug 2")));
+			bool reloaded = Host.WaitFor(() => logs[1].Text.EndsWith("debug 2"));
+			Control.CheckForIllegalCrossThreadCalls = false;
+			Assert.True(reloaded);
 			Assert.Equal("main 1", logs[0].Text);
 
 			File.WriteAllText(Path.Combine(Host.Folder, "ixtetix.log"), "main 2");
