@@ -1172,23 +1172,23 @@ namespace IxteTix
         /// </summary>
         private static bool PortAvailable(string IP, int port)
         {
-            Socket m_socket = null;
+            Socket socket = null;
             try
             {
-                m_socket =
+                socket =
                     new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 
-                IPEndPoint hostEntry = new IPEndPoint(IPAddress.Parse(IP), port);
-                m_socket.Bind(hostEntry);
-                m_socket.Close();
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(IP), port);
+                socket.Bind(endPoint);
+                socket.Close();
 
                 return true;
             }
             catch 
             {
-                if (m_socket != null)
+                if (socket != null)
                 {
-                    m_socket.Close();
+                    socket.Close();
                 }
                 return false;
             }
@@ -1205,20 +1205,19 @@ namespace IxteTix
         private static string GetUnixTimeZone()
         {
             StringBuilder builder = new StringBuilder();
-            TimeZone str = System.TimeZone.CurrentTimeZone;
-            string[] dummies = str.StandardName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
-            string daylightName = str.DaylightName;
-            string[] usings = daylightName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < dummies.Length; i++)
+            TimeZone zone = System.TimeZone.CurrentTimeZone;
+            string[] standardWords = zone.StandardName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
+            string[] daylightWords = zone.DaylightName.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < standardWords.Length; i++)
             {
-                builder.Append(dummies[i].Substring(0, 1));
+                builder.Append(standardWords[i].Substring(0, 1));
             }
             // The sign is flipped to follow the POSIX convention, where zones west of UTC carry a
             // positive number.
             builder.Append((-getMyTimeZoneOffset()).ToString());
-            for (int j = 0; j < usings.Length; j++)
+            for (int j = 0; j < daylightWords.Length; j++)
             {
-                builder.Append(usings[j].Substring(0, 1));
+                builder.Append(daylightWords[j].Substring(0, 1));
             }
             return builder.ToString();
         }
@@ -1230,8 +1229,7 @@ namespace IxteTix
         /// </summary>
         private static int getMyTimeZoneOffset()
         {
-            TimeZoneInfo defaultZone = TimeZoneInfo.Local;
-            return defaultZone.BaseUtcOffset.Hours;
+            return TimeZoneInfo.Local.BaseUtcOffset.Hours;
         }
 
         /// <summary>
@@ -1240,18 +1238,18 @@ namespace IxteTix
         /// </summary>
         private static void Log(string message)
         {
-            string currenttime, logtime, logdate;
+            string time, date, line;
             DateTime now = DateTime.Now;
-            currenttime = now.ToString("HH:mm:ss.fff");
-            logtime = now.ToString("yyyy-MM-dd");
-            logdate = String.Format("[{0} {1}] {2}", logtime, currenttime, message);
-            Console.WriteLine(logdate);
+            time = now.ToString("HH:mm:ss.fff");
+            date = now.ToString("yyyy-MM-dd");
+            line = String.Format("[{0} {1}] {2}", date, time, message);
+            Console.WriteLine(line);
 
             if (logWriter != null)
             {
                 try
                 {
-                    logWriter.WriteLine(logdate);
+                    logWriter.WriteLine(line);
                     // The writer is flushed after every line so the log survives a crash partway
                     // through startup. A write failure is ignored so that logging never stops
                     // startup.
