@@ -96,7 +96,7 @@ namespace  IxteTix
 
 			CheckServiceAllowed();
 
-			string startEnabled = "0";
+			string running = "0";
 			
 			try 
 			{
@@ -109,19 +109,19 @@ namespace  IxteTix
 						mobServiceController.Refresh();
 						if (mobServiceController.Status == ServiceControllerStatus.Running)
 						{
-							startEnabled ="1";
+							running ="1";
 						}
 						else if (mobServiceController.Status == ServiceControllerStatus.Stopped)
 						{
-							startEnabled ="0";
+							running ="0";
 						}
 						else if (mobServiceController.Status == ServiceControllerStatus.StartPending)
 						{
-							startEnabled ="-1";
+							running ="-1";
 						}
 						else if (mobServiceController.Status == ServiceControllerStatus.StopPending)
 						{
-							startEnabled ="-1";
+							running ="-1";
 						}
 					}
 					catch (Exception)
@@ -130,9 +130,9 @@ namespace  IxteTix
 					}
 				}
 
-				if (! iDoService | startEnabled == "0") 
+				if (! iDoService | running == "0") 
 				{
-					startEnabled = "1";
+					running = "1";
 					Process[] IxteTixProcesses = Process.GetProcessesByName("IxteTix");
 					
 					if (IxteTixProcesses.GetLength(0) > 0) 
@@ -141,7 +141,7 @@ namespace  IxteTix
 					}
 					else 
 					{
-						startEnabled = "0";
+						running = "0";
 					}
 
 					sAppPath = Application.StartupPath + "\\StartIxtetixMinimized.bat";
@@ -204,9 +204,9 @@ namespace  IxteTix
 
 				CheckIsRunning();
 
-				if (startEnabled == "0")
+				if (running == "0")
 				{
-					regKey.SetValue("running", startEnabled);
+					regKey.SetValue("running", running);
 				}
 
 				Application.Run();
@@ -952,9 +952,9 @@ namespace  IxteTix
 							{
 								DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
 							
-								foreach(FileInfo fileName in dirInfo.GetFiles("*.*"))
+								foreach(FileInfo fileInfo in dirInfo.GetFiles("*.*"))
 								{
-									string destPath = aPath + "\\" + dirInfo.Name + "\\" + fileName.Name;
+									string destPath = aPath + "\\" + dirInfo.Name + "\\" + fileInfo.Name;
 
 									if (File.Exists(destPath))
 									{
@@ -991,9 +991,9 @@ namespace  IxteTix
 									{
 										frm1.UpdateStatus("Updating " + destPath);
 										frm1.Refresh();
-										DateTime downloadDate = getFileDate(fileName.FullName);
-										File.Move(fileName.FullName, destPath);
-										regKeyUpdates.SetValue(dirInfo.Name + "/" + fileName.Name, downloadDate.ToString(culture.DateTimeFormat));
+										DateTime downloadDate = getFileDate(fileInfo.FullName);
+										File.Move(fileInfo.FullName, destPath);
+										regKeyUpdates.SetValue(dirInfo.Name + "/" + fileInfo.Name, downloadDate.ToString(culture.DateTimeFormat));
 									}
 									catch (Exception ex)
 									{
@@ -1091,9 +1091,9 @@ namespace  IxteTix
 			{
 				DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
 							
-				foreach(FileInfo fileName in dirInfo.GetFiles("*.*"))
+				foreach(FileInfo fileInfo in dirInfo.GetFiles("*.*"))
 				{
-					string destPath = aPath + "\\" + dirInfo.Name + "\\" + fileName.Name;
+					string destPath = aPath + "\\" + dirInfo.Name + "\\" + fileInfo.Name;
 
 					if (File.Exists(destPath))
 					{
@@ -1128,9 +1128,9 @@ namespace  IxteTix
 					try 
 					{
 						frm1.UpdateStatus("Updating " + destPath);
-						DateTime downloadDate = getFileDate(fileName.FullName);
-						File.Copy(fileName.FullName, destPath);
-						regKeyUpdates.SetValue(dirInfo.Name + "/" + fileName.Name, downloadDate.ToString(culture.DateTimeFormat));
+						DateTime downloadDate = getFileDate(fileInfo.FullName);
+						File.Copy(fileInfo.FullName, destPath);
+						regKeyUpdates.SetValue(dirInfo.Name + "/" + fileInfo.Name, downloadDate.ToString(culture.DateTimeFormat));
 						try 
 						{
 							File.SetCreationTime(destPath, downloadDate);
@@ -1227,8 +1227,7 @@ namespace  IxteTix
 
 		private static void CheckServiceAllowed()
 		{
-			OperatingSystem mobjOSInfo = Environment.OSVersion;
-			PlatformID platform = mobjOSInfo.Platform;
+			PlatformID platform = Environment.OSVersion.Platform;
 			
 			iDoService = false;	
 
