@@ -1315,7 +1315,7 @@ namespace  IxteTix
 			{
 				if (allComponents)
 				{
-					lastCheck = new DateTime(2005, 7, 10);
+					lastCheck = startDate;
 				}
 				else
 				{
@@ -1443,7 +1443,7 @@ namespace  IxteTix
 
                                         if (allComponents)
                                         {
-                                            lastCheck = new DateTime(2005, 7, 10);
+                                            lastCheck = startDate;
                                         }
                                         else
                                         {
@@ -1664,7 +1664,7 @@ namespace  IxteTix
 
 		private static DateTime getFileDate(string file)
 		{
-			DateTime val = new DateTime(2005, 7, 10);
+			DateTime val = startDate;
 			try 
 			{
 				val = File.GetLastWriteTime(file);
