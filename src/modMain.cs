@@ -696,9 +696,7 @@ namespace  IxteTix
 		{
 			try 
 			{
-				Form frm1;
-				frm1 = new Security();
-				frm1.Show();
+				new Security().Show();
 			}
 			catch (Exception ex)
 			{
@@ -1204,8 +1202,7 @@ namespace  IxteTix
 
 		private static string getwiRNSip()	
 		{
-			string wirnsip = Convert.ToString(regKey.GetValue("wirnsip", " "));
-			return wirnsip;
+			return Convert.ToString(regKey.GetValue("wirnsip", " "));
 		}
 
 		private static void SetMenuState(bool Running)
